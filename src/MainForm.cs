@@ -46,6 +46,9 @@ namespace TexteVectorielApp
 
             TrySetIcon();
             LoadFontList();
+            // Mono creates the BindingContext on first use, rebinding the grid and blanking the
+            // first drop-down being edited; creating it before the grid avoids that.
+            BindingContext = new BindingContext();
             BuildUi();
             SeedSampleRows();
             UpdateLineCount();
@@ -356,7 +359,9 @@ namespace TexteVectorielApp
             // _suspendPreview stops a redraw for every row during bulk loads; callers that set it
             // must call UpdateLineCount and RefreshPreview themselves once done. RowIndex -1 is
             // the header row.
-            grid.CellValueChanged += (s, e) => { if (!_suspendPreview && e.RowIndex >= 0) { UpdateLineCount(); RefreshPreview(); } };
+            // Mono's EndEdit commits the cell again while it is still being edited, which raises
+            // this event again from GetActiveLines; suspending previews meanwhile stops that loop.
+            grid.CellValueChanged += (s, e) => { if (!_suspendPreview && e.RowIndex >= 0) { _suspendPreview = true; UpdateLineCount(); RefreshPreview(); _suspendPreview = false; } };
             grid.CurrentCellDirtyStateChanged += (s, e) =>
             {
                 // Combo box cells only push their value to the grid on commit; committing on the
@@ -367,7 +372,8 @@ namespace TexteVectorielApp
             };
             grid.UserDeletedRow += (s, e) => { UpdateLineCount(); RefreshPreview(); };
             grid.RowsAdded += (s, e) => RenumberRows();
-            grid.RowsRemoved += (s, e) => RenumberRows();
+            // Mono's Delete key removes rows without raising UserDeletedRow.
+            grid.RowsRemoved += (s, e) => { RenumberRows(); if (!_suspendPreview) { UpdateLineCount(); RefreshPreview(); } };
             // Setting ThrowException false swallows cell value errors, such as a saved font name
             // that is not in the Police list, instead of showing the grid's error dialog.
             grid.DataError += (s, e) => e.ThrowException = false;
@@ -536,6 +542,9 @@ namespace TexteVectorielApp
             int idx = _grid.Rows.Add(text, fontName, styleName, colorName,
                 w.ToString("0.##", CultureInfo.CurrentCulture),
                 h.ToString("0.##", CultureInfo.CurrentCulture));
+            // Mono starts editing a new current row before setting its values, and the empty
+            // editor would later be committed over them.
+            if (_grid.CurrentCell != null && _grid.CurrentCell.RowIndex == idx) _grid.RefreshEdit();
             RenumberRows();
             UpdateLineCount();
             if (focus)
