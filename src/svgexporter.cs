@@ -239,6 +239,8 @@ namespace TexteVectorielApp
                     AppendCoords(sb, pts[i]);
                     AppendCoords(sb, pts[i + 1]);
                     AppendCoords(sb, pts[i + 2]);
+                    // A subpath that ends on a curve carries its close mark on the curve's last point.
+                    close = (types[i + 2] & 128) != 0;
                     i += 3;
                 }
                 else

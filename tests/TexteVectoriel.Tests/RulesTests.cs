@@ -73,6 +73,14 @@ namespace TexteVectorielApp.Tests
         }
 
         [Fact]
+        public void SvgExporter_ClosesEveryGlyphContour()
+        {
+            string svg = SvgExporter.BuildSvg(new[] { Line("SAPEURS 08", "Noir") });
+
+            Assert.Equal(svg.Split(new[] { "M " }, StringSplitOptions.None).Length, svg.Split('Z').Length);
+        }
+
+        [Fact]
         public void TextColors_NamesIgnoreCaseAndUnknownIsBlack()
         {
             Assert.Equal("#DC1414", TextColors.ToHex("rouge"));
