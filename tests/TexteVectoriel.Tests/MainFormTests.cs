@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -120,7 +121,7 @@ namespace TexteVectorielApp.Tests
             Pick(0, "colColor", "Rouge");
             _grid.EndEdit();
 
-            var line = ((System.Collections.Generic.List<LineSpec>)Call("GetActiveLines"))[0];
+            var line = ((List<LineSpec>)Call("GetActiveLines"))[0];
             Assert.Equal("DejaVu Sans", line.FontName);
             Assert.Equal(FontStyle.Bold, line.Style);
             Assert.Equal("#DC1414", line.FillHex);
@@ -144,7 +145,7 @@ namespace TexteVectorielApp.Tests
                 }
                 Type(0, "colWidth", "12,5");
                 Type(0, "colHeight", "12.5");
-                var line = ((System.Collections.Generic.List<LineSpec>)Call("GetActiveLines"))[0];
+                var line = ((List<LineSpec>)Call("GetActiveLines"))[0];
                 Assert.Equal(12.5f, line.WidthMm);
                 Assert.Equal(12.5f, line.HeightMm);
             }
@@ -178,7 +179,7 @@ namespace TexteVectorielApp.Tests
             _grid.Rows[2].Cells["colWidth"].Value = "120";
             _grid.Rows[2].Cells["colHeight"].Value = "20";
 
-            string svg = SvgExporter.BuildSvg((System.Collections.Generic.List<LineSpec>)Call("GetActiveLines"));
+            string svg = SvgExporter.BuildSvg((List<LineSpec>)Call("GetActiveLines"));
 
             Assert.Contains("width=\"120mm\" height=\"30mm\" viewBox=\"0 0 120 30\"", svg);
             Assert.Equal(2, svg.Split(new[] { "<path " }, StringSplitOptions.None).Length - 1);
@@ -197,7 +198,7 @@ namespace TexteVectorielApp.Tests
             var path = Path.GetTempFileName();
             try
             {
-                ProjectStore.Save(path, (System.Collections.Generic.List<LineSpec>)Call("GetAllRowsForSave"));
+                ProjectStore.Save(path, (List<LineSpec>)Call("GetAllRowsForSave"));
                 var file = File.ReadAllLines(path);
                 Assert.Equal("TVP1", file[0]);
                 Assert.Equal(10, Array.FindAll(file, l => l.StartsWith("ROW\t")).Length);
