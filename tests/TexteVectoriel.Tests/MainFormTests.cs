@@ -73,12 +73,13 @@ namespace TexteVectorielApp.Tests
         private void Open(string path)
         {
             var lines = ProjectStore.Load(path);
-            typeof(MainForm).GetField("_suspendPreview", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, true);
+            var suspend = typeof(MainForm).GetField("_suspendPreview", BindingFlags.NonPublic | BindingFlags.Instance);
+            suspend.SetValue(_form, true);
             _grid.Rows.Clear();
             foreach (var l in lines)
                 Call("AddLineRow", false, l.Text, l.FontName, Call("StyleToName", l.Style), l.ColorName, (decimal?)(decimal)l.WidthMm, (decimal?)(decimal)l.HeightMm);
             while (_grid.Rows.Count < 10) Call("AddLineRow", false, "", null, null, null, null, null);
-            typeof(MainForm).GetField("_suspendPreview", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, false);
+            suspend.SetValue(_form, false);
             Call("UpdateLineCount");
         }
 
@@ -204,7 +205,6 @@ namespace TexteVectorielApp.Tests
                 Assert.Equal(10, Array.FindAll(file, l => l.StartsWith("ROW\t")).Length);
                 Assert.Contains("ROW\tPOMPIERS\\tde Paris\t", File.ReadAllText(path));
 
-                _grid.Rows.Clear();
                 Open(path);
 
                 Assert.Equal(10, _grid.Rows.Count);
