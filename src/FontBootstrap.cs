@@ -25,7 +25,7 @@ namespace TexteVectorielApp
         private static extern int AddFontResourceEx(string lpszFilename, uint fl, IntPtr pdv);
 
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
-        private static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
+        private static extern bool PostMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
         private const uint FR_PRIVATE = 0x10;
         private static readonly IntPtr HWND_BROADCAST = new IntPtr(0xFFFF);
@@ -62,8 +62,9 @@ namespace TexteVectorielApp
                 }
 
                 // One broadcast after all weights are added lets running applications refresh
-                // their font lists.
-                SendMessage(HWND_BROADCAST, WM_FONTCHANGE, IntPtr.Zero, IntPtr.Zero);
+                // their font lists. It is posted, not sent, so a window that does not respond
+                // cannot hold up start-up.
+                PostMessage(HWND_BROADCAST, WM_FONTCHANGE, IntPtr.Zero, IntPtr.Zero);
             }
             catch
             {

@@ -5,6 +5,7 @@ using System.Drawing.Text;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 
@@ -78,6 +79,9 @@ namespace TexteVectorielApp
             return null;
         }
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         private void TrySetIcon()
         {
             try
@@ -87,9 +91,14 @@ namespace TexteVectorielApp
                     if (icon != null)
                     {
                         // GetHicon creates an unmanaged icon handle that Icon.FromHandle does not
-                        // take ownership of.
+                        // take ownership of, so the form keeps a copy and the handle is destroyed.
                         using (var bmp = new Bitmap(icon))
-                            Icon = Icon.FromHandle(bmp.GetHicon());
+                        {
+                            var hIcon = bmp.GetHicon();
+                            using (var fromHandle = Icon.FromHandle(hIcon))
+                                Icon = (Icon)fromHandle.Clone();
+                            DestroyIcon(hIcon);
+                        }
                     }
                 }
             }
@@ -423,10 +432,12 @@ namespace TexteVectorielApp
         private void Grid_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
         {
             // The grid reuses one editing ComboBox across all combo columns; the owner-draw
-            // handler is unhooked here so font and style lists are not drawn as colour swatches.
+            // handler is unhooked and normal drawing restored here so font and style lists are
+            // neither drawn as colour swatches nor left blank.
             if (_colorEditCombo != null)
             {
                 _colorEditCombo.DrawItem -= ColorCombo_DrawItem;
+                _colorEditCombo.DrawMode = DrawMode.Normal;
                 _colorEditCombo = null;
             }
             if (_grid.CurrentCell == null || _grid.Columns[_grid.CurrentCell.ColumnIndex].Name != "colColor")

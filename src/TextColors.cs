@@ -16,7 +16,7 @@ namespace TexteVectorielApp
         public static Color ToColor(string name)
         {
             if (string.Equals(name, "Blanc", StringComparison.OrdinalIgnoreCase))
-                return Color.FromArgb(135, 206, 235); // bleu clair
+                return Color.White;
             if (string.Equals(name, "Rouge", StringComparison.OrdinalIgnoreCase))
                 return Color.FromArgb(220, 20, 20);
             if (string.Equals(name, "Bleu", StringComparison.OrdinalIgnoreCase))

@@ -140,7 +140,12 @@ namespace TexteVectorielApp
             float yOffset = 0f;
             foreach (LineSpec line in lines)
             {
-                using (GraphicsPath raw = BuildSingleLinePath(line))
+                // A font that cannot be loaded throws here; the paths already built are released
+                // before the error goes on to the caller.
+                GraphicsPath rawPath;
+                try { rawPath = BuildSingleLinePath(line); }
+                catch { foreach (ColoredPath cp in built) cp.Dispose(); throw; }
+                using (GraphicsPath raw = rawPath)
                 {
                     RectangleF bounds = raw.GetBounds();
                     // Text with no visible ink, such as empty text or only spaces, gives

@@ -126,6 +126,15 @@ namespace TexteVectorielApp.Tests
             Assert.Equal("DejaVu Sans", line.FontName);
             Assert.Equal(FontStyle.Bold, line.Style);
             Assert.Equal("#DC1414", line.FillHex);
+
+            // Windows hands one editing ComboBox to every combo column, Mono a new one each time.
+            var shared = new ComboBox();
+            foreach (var column in new[] { "colColor", "colFont" })
+            {
+                _grid.CurrentCell = _grid.Rows[0].Cells[column];
+                Call("Grid_EditingControlShowing", _grid, new DataGridViewEditingControlShowingEventArgs(shared, _grid.DefaultCellStyle));
+            }
+            Assert.Equal(DrawMode.Normal, shared.DrawMode);
         }
 
         [Fact]

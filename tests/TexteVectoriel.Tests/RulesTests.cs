@@ -85,6 +85,7 @@ namespace TexteVectorielApp.Tests
         {
             Assert.Equal("#DC1414", TextColors.ToHex("rouge"));
             Assert.Equal("#CCFF00", TextColors.ToHex("Jaune fluo"));
+            Assert.Equal("#FFFFFF", TextColors.ToHex("Blanc"));
             Assert.Equal("#000000", TextColors.ToHex("Vert"));
         }
     }
