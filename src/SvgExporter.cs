@@ -73,7 +73,7 @@ namespace TexteVectorielApp
                 // Fits the longer side to maxPixels. For example, 100 × 40 mm at 500 px gives a
                 // scale of 5, so the bitmap is 500 × 200. totalW and totalH are at least 0.1, so
                 // this never divides by zero.
-                float scale = (float)maxPixels / Math.Max(totalW, totalH);
+                float scale = maxPixels / Math.Max(totalW, totalH);
                 // Ceiling, with a minimum of 1, keeps both bitmap dimensions at least one pixel.
                 int wpx = Math.Max(1, (int)Math.Ceiling(totalW * scale));
                 int hpx = Math.Max(1, (int)Math.Ceiling(totalH * scale));
@@ -220,21 +220,20 @@ namespace TexteVectorielApp
             while (i < pts.Length)
             {
                 byte typeFull = types[i];
-                // The low three bits hold the point type (0 start, 1 line, 3 Bézier), and bit 0x80
-                // marks a closed subpath. Other flag bits are ignored.
-                byte type = (byte)(typeFull & 7);
-                bool close = (typeFull & 128) != 0;
-                if (type == 0)
+                // Other flag bits, such as the dash and marker marks, are ignored.
+                var type = (PathPointType)(typeFull & (byte)PathPointType.PathTypeMask);
+                bool close = (typeFull & (byte)PathPointType.CloseSubpath) != 0;
+                if (type == PathPointType.Start)
                 {
                     AppendPoint(sb, "M", pts[i]);
                     i++;
                 }
-                else if (type == 1)
+                else if (type == PathPointType.Line)
                 {
                     AppendPoint(sb, "L", pts[i]);
                     i++;
                 }
-                else if (type == 3)
+                else if (type == PathPointType.Bezier)
                 {
                     // A truncated Bézier, meaning fewer than three points remain, ends the output
                     // instead of reading past the array.
@@ -245,7 +244,7 @@ namespace TexteVectorielApp
                     AppendCoords(sb, pts[i + 1]);
                     AppendCoords(sb, pts[i + 2]);
                     // A subpath that ends on a curve carries its close mark on the curve's last point.
-                    close = (types[i + 2] & 128) != 0;
+                    close = (types[i + 2] & (byte)PathPointType.CloseSubpath) != 0;
                     i += 3;
                 }
                 else
