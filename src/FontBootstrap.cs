@@ -41,13 +41,13 @@ namespace TexteVectorielApp
 
                 // Both families are checked once before the loop, so weights copied in earlier
                 // passes do not stop installation of the remaining weights of the same family.
-                bool needSystemRegistration = !IsFamilyInstalled("Verdana");
+                bool needVerdanaSystemRegistration = !IsFamilyInstalled("Verdana");
                 bool needJasmineSystemRegistration = !IsFamilyInstalled("JasmineUPC");
 
                 foreach (var pack in Packs)
                 {
-                    bool isExtensionWeight = string.Equals(pack.Family, "Verdana", StringComparison.OrdinalIgnoreCase) && needSystemRegistration;
-                    isExtensionWeight |= string.Equals(pack.Family, "JasmineUPC", StringComparison.OrdinalIgnoreCase) && needJasmineSystemRegistration;
+                    bool familyNeedsRegistration = string.Equals(pack.Family, "Verdana", StringComparison.OrdinalIgnoreCase) && needVerdanaSystemRegistration;
+                    familyNeedsRegistration |= string.Equals(pack.Family, "JasmineUPC", StringComparison.OrdinalIgnoreCase) && needJasmineSystemRegistration;
 
                     var target = Path.Combine(folder, pack.ResourceName);
                     ExtractResource(pack.ResourceName, target);
@@ -55,7 +55,7 @@ namespace TexteVectorielApp
                     // A weight is installed per user when its family was missing at start or is
                     // still not listed now. This check runs before AddFontResourceEx below adds
                     // the file to the session.
-                    if (isExtensionWeight || !IsFamilyInstalled(pack.Family))
+                    if (familyNeedsRegistration || !IsFamilyInstalled(pack.Family))
                         InstallPerUser(target, pack.RegistryName);
 
                     AddFontResourceEx(target, 0, IntPtr.Zero);
