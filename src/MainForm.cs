@@ -546,8 +546,8 @@ namespace TexteVectorielApp
             var fontName = font ?? PreferFont("Arial");
             var styleName = style ?? "Normal";
             var colorName = color ?? "Noir";
-            var w = width ?? (decimal)50;
-            var h = height ?? (decimal)10;
+            var w = width ?? 50m;
+            var h = height ?? 10m;
             // Sizes are written with the current culture so they parse again the same way in
             // ParseMm and Grid_CellValidating.
             int idx = _grid.Rows.Add(text, fontName, styleName, colorName,
